@@ -3,17 +3,12 @@ using System.Linq;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Security;
-using Resto.Front.Api.Attributes.JetBrains;
 using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.View;
 using Resto.Front.Api.Exceptions;
-using Resto.Front.Api.Extensions;
 using Resto.Front.Api.UI;
 using Resto.Front.Api;
-using Resto.Front.Api.Data.Brd;
-using Resto.Front.Api.Data.Quantity;
-using Resto.Front.Api.Data.Card;
 
 namespace Resto.Front.Api.WinnersPlugin
 {

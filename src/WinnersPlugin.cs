@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Resto.Front.Api;
 using Resto.Front.Api.Attributes;
-using Resto.Front.Api.Attributes.JetBrains;
 using Resto.Front.Api.Data.Cheques;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
@@ -11,7 +10,6 @@ using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Organization.Sections;
 using Resto.Front.Api.Data.Screens;
 using Resto.Front.Api.Data.View;
-using Resto.Front.Api.Extensions;
 using Resto.Front.Api.OperationContexts;
 using Resto.Front.Api.UI;
 
