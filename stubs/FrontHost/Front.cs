@@ -65,7 +65,7 @@ public class Front : IOperationService
 		Directory.CreateDirectory(dataFolder);
 		PluginContext.Operations = this;
 		PluginContext.Notifications = Notifications;
-		PluginContext.Log = new Log(new StreamWriter(Path.Combine(dataFolder, "plugin.log"), true) { AutoFlush = true });
+		PluginContext.Log = new Log(new StreamWriter(new FileStream(Path.Combine(dataFolder, "plugin.log"), FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true });
 		PluginContext.Integration = new Integration(dataFolder);
 		Plugin = new Resto.Front.Api.WinnersPlugin.WinnersPlugin();
 		OpenOrder();
