@@ -17,6 +17,11 @@ namespace Tests;
 /// </summary>
 public sealed class FrontSession : IDisposable
 {
+	/// <summary>
+	/// The order the tests make: 500 x 2 + 300 = 1300.
+	/// </summary>
+	public static readonly string[] Lines = ["item 500 2 Пицца", "item 300 1 Салат"];
+
 	public Loyalty Server { get; }
 
 	public StringWriter Output { get; } = new();

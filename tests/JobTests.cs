@@ -9,12 +9,10 @@ using Xunit;
 namespace Tests;
 
 /// <summary>
-/// One test a job, each through the plugin as FrontHost loads it. The order is 500 x 2 + 300 = 1300.
+/// One test a job, each through the plugin as FrontHost loads it.
 /// </summary>
 public class JobTests
 {
-	private static readonly string[] Lines = ["item 500 2 Пицца", "item 300 1 Салат"];
-
 	[Fact]
 	public void J1_StartSubscribesAndDisposeReleases()
 	{
@@ -37,7 +35,7 @@ public class JobTests
 	public void J2_ButtonFindsGuestAndAppliesChosenPromotion()
 	{
 		using FrontSession s = new("card:1001\n1\n");
-		s.Run(Lines);
+		s.Run(FrontSession.Lines);
 		s.Run("button Winners");
 
 		string output = s.Output.ToString();
@@ -54,7 +52,7 @@ public class JobTests
 	public void J3_LinkedCardListsPromotionsAgainOrUnlinks()
 	{
 		using FrontSession s = new("card:1002\n\n1\n1\n2\n");
-		s.Run(Lines);
+		s.Run(FrontSession.Lines);
 		s.Run("button Winners");
 		Assert.Empty(s.Order.Discounts);
 
@@ -69,7 +67,7 @@ public class JobTests
 	public void J4_PaymentScreenMatchesPromotionAgain()
 	{
 		using FrontSession s = new("card:1001\n1\n\n");
-		s.Run(Lines);
+		s.Run(FrontSession.Lines);
 		s.Run("button Winners");
 		s.Server.Data.promotions[0].percent = 20;
 
@@ -83,7 +81,7 @@ public class JobTests
 	public void J5_EditingOrderReplacesDiscount()
 	{
 		using FrontSession s = new("card:1001\n1\n");
-		s.Run(Lines);
+		s.Run(FrontSession.Lines);
 		s.Run("button Winners");
 
 		s.Run("item 1000 1 Стейк");
@@ -96,7 +94,7 @@ public class JobTests
 	public void J6_WinnersPaymentIsCappedAtBalanceAndReported()
 	{
 		using FrontSession s = new("2\ncard:1001\n1\n");
-		s.Run(Lines);
+		s.Run(FrontSession.Lines);
 
 		s.Run("pay");
 
@@ -110,7 +108,7 @@ public class JobTests
 	public void J7_RefundOfWinnersPaymentIsRefused()
 	{
 		using FrontSession s = new("2\ncard:1002\n");
-		s.Run(Lines);
+		s.Run(FrontSession.Lines);
 		s.Run("pay");
 
 		s.Run("refund");
@@ -123,7 +121,7 @@ public class JobTests
 	public void J8_ChequePrintingReportsLinkedOrderOnce()
 	{
 		using FrontSession s = new("card:1001\n\n1\n");
-		s.Run(Lines);
+		s.Run(FrontSession.Lines);
 		s.Run("button Winners");
 
 		s.Run("pay");

@@ -13,13 +13,11 @@ namespace Tests;
 /// </summary>
 public class RuleTests
 {
-	private static readonly string[] Lines = ["item 500 2 Пицца", "item 300 1 Салат"];
-
 	[Fact]
 	public void UnknownCardOrEmptyAnswerAtButtonKeepsNothing()
 	{
 		using FrontSession s = new("card:9999\n\n");
-		s.Run(Lines);
+		s.Run(FrontSession.Lines);
 
 		s.Run("button Winners");
 		Assert.Contains("[Ошибка] Карта не найдена", s.Output.ToString());
@@ -35,7 +33,7 @@ public class RuleTests
 	{
 		using FrontSession s = new("card:1001\n");
 		s.Server.Data.promotions.RemoveAt(0);
-		s.Run(Lines);
+		s.Run(FrontSession.Lines);
 
 		s.Run("button Winners");
 
@@ -47,7 +45,7 @@ public class RuleTests
 	public void OrderInBillStatusKeepsDiscount()
 	{
 		using FrontSession s = new("card:1001\n1\n");
-		s.Run(Lines);
+		s.Run(FrontSession.Lines);
 		s.Run("button Winners", "bill");
 
 		s.Run("item 1000 1 Стейк");
@@ -59,7 +57,7 @@ public class RuleTests
 	public void ZeroBalanceFailsWinnersPayment()
 	{
 		using FrontSession s = new("2\ncard:1003\n\n");
-		s.Run(Lines);
+		s.Run(FrontSession.Lines);
 
 		s.Run("pay");
 
@@ -72,7 +70,7 @@ public class RuleTests
 	public void RefusedOrderFailsPaymentAndStaysUnreported()
 	{
 		using FrontSession s = new("card:1001\n\n2\n1\n");
-		s.Run(Lines);
+		s.Run(FrontSession.Lines);
 		s.Run("button Winners");
 		s.Server.Data.cards[0].balance = 100;
 
@@ -88,7 +86,7 @@ public class RuleTests
 	public void PayWithoutLinkedCardFails()
 	{
 		using FrontSession s = new("");
-		s.Run(Lines);
+		s.Run(FrontSession.Lines);
 		PaymentItem item = new(s.Front.PaymentSystems.Handlers[0], 100);
 
 		var ex = Assert.Throws<PaymentActionFailedException>(() => item.Processor.Pay(100, s.Order, item, item.Id, null, s.Order.Cashier, s.Front, null, null, null));
@@ -101,7 +99,7 @@ public class RuleTests
 	{
 		using FrontSession s = new("card:1001\n");
 		Settings.Default["token"] = "wrong";
-		s.Run(Lines);
+		s.Run(FrontSession.Lines);
 
 		s.Run("button Winners");
 
@@ -116,7 +114,7 @@ public class RuleTests
 		Guid orderId;
 		using (FrontSession s = new("card:1001\n", folder))
 		{
-			s.Run(Lines);
+			s.Run(FrontSession.Lines);
 			s.Run("button Winners");
 			orderId = s.Order.Id;
 			WinnersPlugin.Storage.AddData(new WinnersData { orderId = orderId, barcode = "1002" });
