@@ -167,18 +167,17 @@ namespace Resto.Front.Api.WinnersPlugin
                 string error = null;
 
                 var saved_order = WinnersPlugin.GetWinnersOrder(PluginContext.Operations.GetOrderById(order.Id));
-                // The shared in-memory record changes here even if the send fails. It reaches the
-                // file only at the next Save.
-                saved.withdraw_amount = sum;
                 
-                Winners.SendOrder(saved.barcode, saved_order,saved.withdraw_amount, out error);
+                Winners.SendOrder(saved.barcode, saved_order,sum, out error);
                 if (!string.IsNullOrEmpty(error))
                 {
                     throw new Resto.Front.Api.Exceptions.PaymentActionFailedException(error);
                 }
                 else
                 {
-                    // processed is set only after the service has accepted the order.
+                    // withdraw_amount and processed are set only after the service has accepted
+                    // the order, so a failed send leaves no withdrawal for the cheque to report.
+                    saved.withdraw_amount = sum;
                     saved.processed = true;
                     WinnersPlugin.Storage.Save();
                 }

@@ -69,7 +69,7 @@ public class RuleTests
 	[Fact]
 	public void RefusedOrderFailsPaymentAndStaysUnreported()
 	{
-		using FrontSession s = new("card:1001\n\n2\n1\n");
+		using FrontSession s = new("card:1001\n\n2\n1\n1\n");
 		s.Run(FrontSession.Lines);
 		s.Run("button Winners");
 		s.Server.Data.cards[0].balance = 100;
@@ -80,6 +80,10 @@ public class RuleTests
 		Assert.Equal(Resto.Front.Api.Data.Orders.OrderStatus.New, s.Order.Status);
 		Assert.False(WinnersPlugin.Storage.GetData(s.Order.Id).processed);
 		Assert.Empty(s.Server.Data.orders);
+
+		s.Run("pay");
+		Assert.Equal(0m, (decimal)Assert.Single(s.Server.Data.orders)["withdrawal_amount"]);
+		Assert.Equal(100m, s.Balance("1001"));
 	}
 
 	[Fact]
