@@ -158,7 +158,7 @@ public partial class WinnersPlugin : IFrontPlugin, IDisposable, IObserver<Entity
 			WinnersData data = Storage.GetData(ctx.order.Id);
 			if (data != null)
 			{
-				// Index 0 lists promotions, 1 unbinds the guest, -1 is a cancelled popup.
+				// Index 0 lists promotions, 1 unbinds the guest and clears its discount, -1 cancels.
 				int num = ctx.viewManager.ShowChooserPopup("Выбери действие", new List<string> { "Список акций", "Отвязать клиента" });
 				if (num == -1)
 				{
@@ -167,6 +167,7 @@ public partial class WinnersPlugin : IFrontPlugin, IDisposable, IObserver<Entity
 				if (num == 1)
 				{
 					Storage.RemoveData(ctx.order.Id);
+					WinnersPlugin.ClearDiscount(ctx.operationService, ctx.order);
 					return;
 				}
 			}

@@ -61,6 +61,7 @@ public class JobTests
 
 		s.Run("button Winners");
 		Assert.Null(WinnersPlugin.Storage.GetData(s.Order.Id));
+		Assert.Empty(s.Order.Discounts);
 	}
 
 	[Fact]
