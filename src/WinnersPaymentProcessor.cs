@@ -77,9 +77,13 @@ namespace Resto.Front.Api.WinnersPlugin
             }
             catch (Resto.Front.Api.Exceptions.PaymentActionFailedException ex)
             {
-                // Failure exceptions are logged and rethrown unchanged. Any other exception
-                // becomes a failure carrying its message.
+                // Failure and cancel exceptions are rethrown unchanged, failures logged. Any other
+                // exception becomes a failure carrying its message.
                 PluginContext.Log.Error(ex.Message);
+                throw;
+            }
+            catch (Resto.Front.Api.Exceptions.PaymentActionCancelledException)
+            {
                 throw;
             }
             catch (Exception ex)

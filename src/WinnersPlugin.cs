@@ -192,6 +192,10 @@ public partial class WinnersPlugin : IFrontPlugin, IDisposable, IObserver<Entity
 					ctx.viewManager.ShowErrorPopup(error);
 					return;
 				}
+				if (customerResponse == null)
+				{
+					return;
+				}
 				Storage.AddData(new WinnersData
 				{
 					customer = customerResponse,
@@ -310,6 +314,7 @@ public partial class WinnersPlugin : IFrontPlugin, IDisposable, IObserver<Entity
 		catch (Exception ex)
 		{
 			PluginContext.Log.Error(ex.ToString());
+			PluginContext.Operations.AddErrorMessage(ex.Message, "Winners");
 		}
 	}
 
