@@ -22,7 +22,7 @@ public partial class WinnersPlugin : IFrontPlugin, IDisposable, IObserver<Entity
 	/// Registered with the front as a payment system in the constructor and unregistered in Dispose
 	/// with the other subscriptions.
 	/// </summary>
-	private readonly WinnersPaymentProcessor paymentProcessor1;
+	private readonly WinnersPaymentProcessor paymentProcessor;
 
 	/// <summary>
 	/// Dispose pops these, so they are released in the reverse order of registration.
@@ -53,10 +53,10 @@ public partial class WinnersPlugin : IFrontPlugin, IDisposable, IObserver<Entity
 		// The per-order loyalty state lives in this file and is shared through a static, so every
 		// instance sees the same storage.
 		Storage = new ListStorage<WinnersData>("data.json");
-		paymentProcessor1 = new();
+		paymentProcessor = new();
 		subscriptions.Push(PluginContext.Operations.AddButtonToOrderEditScreen("Winners", WinnersButtonClick));
 		subscriptions.Push(PluginContext.Notifications.NavigatingToPaymentScreen.Subscribe(NavigatingToPaymentScreen));
-		subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(paymentProcessor1));
+		subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(paymentProcessor));
 		subscriptions.Push(PluginContext.Notifications.CashChequePrinting.Subscribe(CashChequePrinting));
 		subscriptions.Push(PluginContext.Notifications.OrderChanged.Subscribe(this));
 		subscriptions.Push(PluginContext.Notifications.ScreenChanged.Subscribe(this));
@@ -159,12 +159,12 @@ public partial class WinnersPlugin : IFrontPlugin, IDisposable, IObserver<Entity
 			if (data != null)
 			{
 				// Index 0 lists promotions, 1 unbinds the guest and clears its discount, -1 cancels.
-				int num = ctx.viewManager.ShowChooserPopup("Выбери действие", new List<string> { "Список акций", "Отвязать клиента" });
-				if (num == -1)
+				int choice = ctx.viewManager.ShowChooserPopup("Выбери действие", new List<string> { "Список акций", "Отвязать клиента" });
+				if (choice == -1)
 				{
 					return;
 				}
-				if (num == 1)
+				if (choice == 1)
 				{
 					Storage.RemoveData(ctx.order.Id);
 					WinnersPlugin.ClearDiscount(ctx.operationService, ctx.order);
@@ -207,10 +207,10 @@ public partial class WinnersPlugin : IFrontPlugin, IDisposable, IObserver<Entity
 			}
 			ctx.viewManager.ShowOkPopup("Клиент найден", data.customer.message + "\r\nБонусы: " + data.customer.data.ToString() + "\r\n\r\n");
 			WinnersOrder winnersOrder = WinnersPlugin.GetWinnersOrder(ctx.order);
-			ActionResponse actions = Winners.GetActions(data.barcode, winnersOrder, out var error2);
-			if (!string.IsNullOrEmpty(error2))
+			ActionResponse actions = Winners.GetActions(data.barcode, winnersOrder, out var actionsError);
+			if (!string.IsNullOrEmpty(actionsError))
 			{
-				ctx.viewManager.ShowErrorPopup(error2);
+				ctx.viewManager.ShowErrorPopup(actionsError);
 				return;
 			}
 			// With nothing applicable, the reasons are shown and the method returns just below.
@@ -224,13 +224,13 @@ public partial class WinnersPlugin : IFrontPlugin, IDisposable, IObserver<Entity
 			{
 				return;
 			}
-			string arg = string.Empty;
+			string unavailable = string.Empty;
 			if (actions.data.not_available.Count > 0)
 			{
-				arg = (from a in actions.data.not_available
+				unavailable = (from a in actions.data.not_available
 					select a.name + ": " + a.availability_errors.FirstOrDefault()?.error).Aggregate((string a, string b) => a + "\r\n" + b);
 			}
-			Available available = ctx.viewManager.ShowChooserPopup("Выберите акцию" + (string.IsNullOrEmpty(arg) ? string.Empty : $"\r\nНевозможно применить:\r\n{arg}"), actions.data.available, (Available a) => a.name);
+			Available available = ctx.viewManager.ShowChooserPopup("Выберите акцию" + (string.IsNullOrEmpty(unavailable) ? string.Empty : $"\r\nНевозможно применить:\r\n{unavailable}"), actions.data.available, (Available a) => a.name);
 			if (available != null)
 			{
 				data.action = available;
@@ -270,12 +270,12 @@ public partial class WinnersPlugin : IFrontPlugin, IDisposable, IObserver<Entity
 			return;
 		}
 		// This path matches by name, while the payment-screen path matches by promotion_id.
-		Available action2 = actions.data.available.FirstOrDefault((Available a) => a.name == data.action?.name);
-		data.action = action2;
+		Available matchedAction = actions.data.available.FirstOrDefault((Available a) => a.name == data.action?.name);
+		data.action = matchedAction;
 		data.sum = order.ResultSum;
-		if (action2 != null)
+		if (matchedAction != null)
 		{
-			SetDiscount(action2.cart.result_sum - action2.cart.full_sum, order, os);
+			SetDiscount(matchedAction.cart.result_sum - matchedAction.cart.full_sum, order, os);
 		}
 	}
 
