@@ -31,6 +31,6 @@ namespace Resto.Front.Api.WinnersPlugin
         internal T GetData(Guid OrderId) => storage.GetData().LastOrDefault(a => a.orderId == OrderId);
         internal List<T> GetAllData() => storage.GetData();
         internal void Save() => storage.Save();
-        internal void RemoveAllata() => storage.RemoveAllData();
+        internal void RemoveAllData() => storage.RemoveAllData();
     }
 }

@@ -135,9 +135,9 @@ namespace Resto.Front.Api.WinnersPlugin
         /// Asks the service for a sales estimate for this card and order, with the same envelope
         /// handling as FindCard.
         /// </summary>
-        internal static ActionResponse GetActions(string barcode, WinnersOrder wiiner_order, out string error)
+        internal static ActionResponse GetActions(string barcode, WinnersOrder winners_order, out string error)
         {
-            var response_string = Send(new { cardNum = barcode, order = wiiner_order }, "POST","/sales_estimate", out error);
+            var response_string = Send(new { cardNum = barcode, order = winners_order }, "POST","/sales_estimate", out error);
             if (string.IsNullOrEmpty(response_string))
             {
                 return null;
@@ -157,9 +157,9 @@ namespace Resto.Front.Api.WinnersPlugin
         /// Reports the finished order and the points withdrawn. The only outcome is error, which
         /// stays null on success.
         /// </summary>
-        internal static void SendOrder(string barcode, WinnersOrder wiiners_order,decimal withdraw_amount ,out string error)
+        internal static void SendOrder(string barcode, WinnersOrder winners_order,decimal withdraw_amount ,out string error)
         {
-            var response_string = Send(new { cardNum = barcode, withdrawal_amount = withdraw_amount, order = wiiners_order ,organization_id= Properties.Settings.Default.organization_id }, "POST", "/orders", out error);
+            var response_string = Send(new { cardNum = barcode, withdrawal_amount = withdraw_amount, order = winners_order ,organization_id= Properties.Settings.Default.organization_id }, "POST", "/orders", out error);
 
             if (string.IsNullOrEmpty(response_string))
             {
