@@ -74,8 +74,7 @@ public partial class WinnersPlugin : IFrontPlugin, IDisposable, IObserver<Entity
 			// The order is read again here so the report carries the sums as they stand when the
 			// receipt prints.
 			WinnersOrder order = WinnersPlugin.GetWinnersOrder(PluginContext.Operations.GetOrderById(orderId));
-			string error;
-			Winners.SendOrder(data.barcode, order, data.withdraw_amount, out error);
+			Winners.SendOrder(data.barcode, order, data.withdraw_amount, out _);
 			data.processed = true;
 		}
 		return null;
@@ -101,31 +100,29 @@ public partial class WinnersPlugin : IFrontPlugin, IDisposable, IObserver<Entity
 				where a is IOrderProductItem
 				select a as IOrderProductItem).Select(delegate(IOrderProductItem a)
 			{
-				WinnersOrderItem winnersOrderItem = new()
+				return new WinnersOrderItem
 				{
 					id = a.Product.Id,
 					name = a?.Product.Name,
 					number = a?.Product.Number,
 					price = a?.Price,
 					quantity = a?.Amount,
-					result_sum = a?.ResultSum
-				};
-				// Left as a lazy query, so modifiers are enumerated only when the object is
-				// serialized.
-				winnersOrderItem.modifiers = a?.AssignedModifiers.Where((IOrderModifierItem x) => !x.Deleted).Select(delegate(IOrderModifierItem b)
-				{
-					WinnersModifierItem winnersModifierItem = new()
+					result_sum = a?.ResultSum,
+					// Left as a lazy query, so modifiers are enumerated only when the object is
+					// serialized.
+					modifiers = a?.AssignedModifiers.Where((IOrderModifierItem x) => !x.Deleted).Select(delegate(IOrderModifierItem b)
 					{
-						id = b.Product.Id
-					};
-					winnersModifierItem.name = b?.Product.Name;
-					winnersModifierItem.number = b?.Product.Number;
-					winnersModifierItem.price = b?.Price;
-					winnersModifierItem.quantity = b?.Amount;
-					winnersModifierItem.result_sum = b?.ResultSum;
-					return winnersModifierItem;
-				});
-				return winnersOrderItem;
+						return new WinnersModifierItem
+						{
+							id = b.Product.Id,
+							name = b?.Product.Name,
+							number = b?.Product.Number,
+							price = b?.Price,
+							quantity = b?.Amount,
+							result_sum = b?.ResultSum
+						};
+					})
+				};
 			}).ToList()
 		};
 	}
@@ -262,8 +259,7 @@ public partial class WinnersPlugin : IFrontPlugin, IDisposable, IObserver<Entity
 			return;
 		}
 		WinnersOrder cart = WinnersPlugin.GetWinnersOrder(order);
-		string error;
-		ActionResponse actions = Winners.GetActions(data.barcode, cart, out error);
+		ActionResponse actions = Winners.GetActions(data.barcode, cart, out var error);
 		if (!string.IsNullOrEmpty(error))
 		{
 			PluginContext.Operations.AddErrorMessage(error, "Winners");

@@ -7,7 +7,7 @@ namespace Resto.Front.Api.WinnersPlugin.Properties;
 [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "17.2.0.0")]
 internal sealed class Settings : ApplicationSettingsBase
 {
-	private static Settings defaultInstance = (Settings)(object)ApplicationSettingsBase.Synchronized((SettingsBase)new Settings());
+	private static Settings defaultInstance = (Settings)ApplicationSettingsBase.Synchronized(new Settings());
 
 	public static Settings Default => defaultInstance;
 
