@@ -14,7 +14,7 @@ namespace Tests;
 public class JobTests
 {
 	[Fact]
-	public void J1_StartSubscribesAndDisposeReleases()
+	public void StartSubscribesAndDisposeReleases()
 	{
 		string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 		using FrontSession s = new("", folder);
@@ -32,7 +32,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J2_ButtonFindsGuestAndAppliesChosenPromotion()
+	public void ButtonFindsGuestAndAppliesChosenPromotion()
 	{
 		using FrontSession s = new("card:1001\n1\n");
 		s.Run(FrontSession.Lines);
@@ -49,7 +49,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J3_LinkedCardListsPromotionsAgainOrUnlinks()
+	public void LinkedCardListsPromotionsAgainOrUnlinks()
 	{
 		using FrontSession s = new("card:1002\n\n1\n1\n2\n");
 		s.Run(FrontSession.Lines);
@@ -65,7 +65,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J4_PaymentScreenMatchesPromotionAgain()
+	public void PaymentScreenMatchesPromotionAgain()
 	{
 		using FrontSession s = new("card:1001\n1\n\n");
 		s.Run(FrontSession.Lines);
@@ -79,7 +79,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J5_EditingOrderReplacesDiscount()
+	public void EditingOrderReplacesDiscount()
 	{
 		using FrontSession s = new("card:1001\n1\n");
 		s.Run(FrontSession.Lines);
@@ -92,7 +92,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J6_WinnersPaymentIsCappedAtBalanceAndReported()
+	public void WinnersPaymentIsCappedAtBalanceAndReported()
 	{
 		using FrontSession s = new("2\ncard:1001\n1\n");
 		s.Run(FrontSession.Lines);
@@ -106,7 +106,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J7_RefundOfWinnersPaymentIsRefused()
+	public void RefundOfWinnersPaymentIsRefused()
 	{
 		using FrontSession s = new("2\ncard:1002\n");
 		s.Run(FrontSession.Lines);
@@ -119,7 +119,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J8_ChequePrintingReportsLinkedOrderOnce()
+	public void ChequePrintingReportsLinkedOrderOnce()
 	{
 		using FrontSession s = new("card:1001\n\n1\n");
 		s.Run(FrontSession.Lines);
