@@ -39,12 +39,12 @@ namespace Resto.Front.Api.WinnersPlugin
                 {
                     // Accepts a card swipe, a scanned barcode or typed text. Track2 takes
                     // precedence over the barcode, and the barcode over typed text.
-                    var d = viewManager.ShowExtendedKeyboardDialog("Считайте или введите карту", "", true, int.MaxValue, false, false, true, true);
+                    var input = viewManager.ShowExtendedKeyboardDialog("Считайте или введите карту", "", true, int.MaxValue, false, false, true, true);
                     // A null result means the cashier cancelled, and no card is linked.
-                    if (d == null) return;
-                    var barcode_string = (d as Resto.Front.Api.Data.View.CardInputDialogResult)?.Track2 ??
-                                             (d as Resto.Front.Api.Data.View.BarcodeInputDialogResult)?.Barcode ??
-                                             (d as Resto.Front.Api.Data.View.StringInputDialogResult)?.Result;
+                    if (input == null) return;
+                    var barcode_string = (input as Resto.Front.Api.Data.View.CardInputDialogResult)?.Track2 ??
+                                             (input as Resto.Front.Api.Data.View.BarcodeInputDialogResult)?.Barcode ??
+                                             (input as Resto.Front.Api.Data.View.StringInputDialogResult)?.Result;
                     if (barcode_string == null)
                         return;
                     PluginContext.Log.Info("Card " + barcode_string);
